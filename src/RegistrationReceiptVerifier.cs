@@ -6,6 +6,10 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace ScreenBlur {
+    public interface IRegistrationReceiptVerifier {
+        RegistrationReceipt Verify(string token, string expectedRequestId);
+    }
+
     /// <summary>
     /// Verifies "sb1.keyId.payload.signature" tokens with RSA PKCS#1 SHA-256 signatures made by
     /// named public keys. Every rejection surfaces as the same InvalidDataException.

@@ -252,4 +252,53 @@ namespace ScreenBlur
             throw new InvalidDataException("Unterminated signup string.");
         }
     }
+
+    public interface ISignupTransport
+    {
+        Task<SignupHttpResponse> PostAsync(byte[] body, CancellationToken cancellation);
+    }
+
+    public sealed class SignupHttpResponse
+    {
+        public int StatusCode { get; private set; }
+        public string ContentType { get; private set; }
+        public byte[] Body { get; private set; }
+
+        public SignupHttpResponse(int statusCode, string contentType, byte[] body)
+        {
+            StatusCode = statusCode;
+            ContentType = contentType;
+            Body = body;
+        }
+    }
+
+    public sealed class SignupSubmission
+    {
+        public string Email { get; private set; }
+        public bool MarketingOptIn { get; private set; }
+        public string RequestId { get; private set; }
+
+        public SignupSubmission(string email, bool marketingOptIn, string requestId)
+        {
+            Email = email;
+            MarketingOptIn = marketingOptIn;
+            RequestId = requestId;
+        }
+    }
+
+    public sealed class SignupResult
+    {
+        public bool Persisted { get; private set; }
+        public string ReceiptId { get; private set; }
+        public string RegistrationToken { get; private set; }
+        public string Message { get; private set; }
+
+        public SignupResult(bool persisted, string receiptId, string registrationToken, string message)
+        {
+            Persisted = persisted;
+            ReceiptId = receiptId;
+            RegistrationToken = registrationToken;
+            Message = message;
+        }
+    }
 }

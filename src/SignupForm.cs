@@ -298,6 +298,10 @@ namespace ScreenBlur {
     }
   }
 
+  public interface ISignupStateStore {
+    void Save(SignupState state);
+  }
+
   public sealed class SignupState {
     public string Decision { get; set; }
     public string RegistrationToken { get; set; }

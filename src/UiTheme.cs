@@ -134,6 +134,13 @@ namespace ScreenBlur {
     }
   }
 
+  /// <summary>
+  /// A button styled by UiTheme.StyleButton, which records whether it is the primary action.
+  /// </summary>
+  internal sealed class ThemeButton : Button {
+    internal bool Primary { get; set; }
+  }
+
   internal sealed class ThemeBadge : Label {
     internal ThemeBadge() {
       SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
