@@ -166,6 +166,9 @@ namespace ScreenBlur
             }
             foreach (BlurOverlayForm overlay in overlays) overlay.Dispose();
             overlays.Clear();
+            // The renderers are gone, so this thread's composition queue can shut down. The
+            // program is ending, so a failure has nowhere to be shown.
+            CompositionBlurRenderer.ShutdownDispatcherQueue();
             panel.Dispose();
             ExitThread();
         }
