@@ -53,13 +53,13 @@ namespace ScreenBlur {
       layout.Controls.Add(badge);
 
       var actions = Row();
-      Button draw = Action(actions, "DrawRegions", "Draw regions", true);
+      Button draw = ActionButton(actions, "DrawRegions", "Draw regions", true);
       draw.Click += (_, __) => application.DrawRegions();
-      Action(actions, "ClearRegions", "Clear", false).Click +=
+      ActionButton(actions, "ClearRegions", "Clear", false).Click +=
         (_, __) => application.ClearRegions();
-      lockButton = Action(actions, "LockRegions", "Lock", false);
+      lockButton = ActionButton(actions, "LockRegions", "Lock", false);
       lockButton.Click += (_, __) => application.ToggleLocked();
-      visibilityButton = Action(actions, "HideRegions", "Hide", false);
+      visibilityButton = ActionButton(actions, "HideRegions", "Hide", false);
       visibilityButton.Click += (_, __) => application.ToggleVisible();
       layout.Controls.Add(actions);
 
@@ -101,14 +101,14 @@ namespace ScreenBlur {
       }
       layout.Controls.Add(shortcuts);
       var shortcutActions = Row();
-      Action(shortcutActions, "SaveShortcuts", "Save shortcuts", false).Click += SaveShortcuts;
+      ActionButton(shortcutActions, "SaveShortcuts", "Save shortcuts", false).Click += SaveShortcuts;
       layout.Controls.Add(shortcutActions);
 
       status = Paragraph("", "PanelStatus", UiTheme.Error);
       status.AccessibleRole = AccessibleRole.StaticText;
       layout.Controls.Add(status);
       var exitRow = Row();
-      Action(exitRow, "ExitScreenBlur", "Exit", false).Click += (_, __) => application.Exit();
+      ActionButton(exitRow, "ExitScreenBlur", "Exit", false).Click += (_, __) => application.Exit();
       layout.Controls.Add(exitRow);
       ShowState();
     }
@@ -129,7 +129,7 @@ namespace ScreenBlur {
         Margin = new Padding(0, 0, 0, 12) };
     }
 
-    private static Button Action(FlowLayoutPanel row, string name, string text,
+    private static Button ActionButton(FlowLayoutPanel row, string name, string text,
       bool primary) {
       var button = new ThemeButton { Name = name, AccessibleName = text, Text = text };
       UiTheme.StyleButton(button, primary);
