@@ -221,9 +221,13 @@ namespace ScreenBlur
             string[] combos = { settings.Hotkeys.Draw, settings.Hotkeys.Clear, settings.Hotkeys.Lock,
                 settings.Hotkeys.Visibility, settings.Hotkeys.Panel };
             List<string> refused = new List<string>();
+            // All are released first, so a combo that moves to another action is free again.
             for (int index = 0; index < combos.Length; index++)
             {
                 NativeMethods.UnregisterHotKey(panel.Handle, index + 1);
+            }
+            for (int index = 0; index < combos.Length; index++)
+            {
                 // The combos are validated, so every part before the key is Ctrl, Alt or Shift and
                 // the key is a letter or F1 to F11, which Keys names the same way.
                 string[] parts = combos[index].Split('+');

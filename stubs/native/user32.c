@@ -2,8 +2,8 @@
  * Stand-in for Windows' user32.dll, so that the program's calls run under Mono on Linux. It is
  * built into libuser32.so, which Mono loads for "user32.dll". It knows no windows but the values
  * written to them: window long values are kept per handle, SetWindowPos keeps only the topmost
- * style, the z-order walk finds nothing above, and the other calls that change windows or
- * register shortcuts answer success without doing anything.
+ * style, shortcuts are kept until they are unregistered, the z-order walk finds nothing above,
+ * and the other calls that change windows answer success without doing anything.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -11,6 +11,8 @@
 
 #define GWL_EXSTYLE (-20)
 #define WS_EX_TOPMOST 0x8
+#define ERROR_HOTKEY_ALREADY_REGISTERED 1409
+#define ERROR_HOTKEY_NOT_REGISTERED 1419
 
 typedef int BOOL;
 typedef void *HWND;
@@ -28,8 +30,17 @@ typedef struct {
     intptr_t value;
 } WindowLong;
 
+typedef struct {
+    HWND window;
+    int id;
+    uint32_t modifiers;
+    uint32_t key;
+} Hotkey;
+
 static WindowLong *longs;
 static size_t longCount;
+static Hotkey *hotkeys;
+static size_t hotkeyCount;
 
 /* A successful call leaves no error behind, so Mono's last error reads 0 after it. */
 static void Succeeded(void) { errno = 0; }
@@ -103,16 +114,38 @@ BOOL SetWindowPos(HWND window, HWND insertAfter, int x, int y, int width, int he
     return 1;
 }
 
+/* As on Windows, keys already registered by any window are refused, and a shortcut stays
+ * registered until it is unregistered by its window and id. */
 BOOL RegisterHotKey(HWND window, int id, uint32_t modifiers, uint32_t key)
 {
+    for (size_t i = 0; i < hotkeyCount; i++) {
+        if (hotkeys[i].modifiers == modifiers && hotkeys[i].key == key) {
+            errno = ERROR_HOTKEY_ALREADY_REGISTERED;
+            return 0;
+        }
+    }
+    Hotkey *grown = realloc(hotkeys, (hotkeyCount + 1) * sizeof(Hotkey));
+    if (grown == NULL) {
+        errno = ENOMEM;
+        return 0;
+    }
+    hotkeys = grown;
+    hotkeys[hotkeyCount++] = (Hotkey){ window, id, modifiers, key };
     Succeeded();
     return 1;
 }
 
 BOOL UnregisterHotKey(HWND window, int id)
 {
-    Succeeded();
-    return 1;
+    for (size_t i = 0; i < hotkeyCount; i++) {
+        if (hotkeys[i].window == window && hotkeys[i].id == id) {
+            hotkeys[i] = hotkeys[--hotkeyCount];
+            Succeeded();
+            return 1;
+        }
+    }
+    errno = ERROR_HOTKEY_NOT_REGISTERED;
+    return 0;
 }
 
 intptr_t DefWindowProcW(HWND window, uint32_t message, uintptr_t wParam, intptr_t lParam)

@@ -124,6 +124,13 @@ namespace ScreenBlur.Tests
 
                 Assert.Equal("", Ui.Find<Label>(panel, "PanelStatus").Text);
                 Assert.Equal("Alt+Shift+F5", Stored(folder).Hotkeys.Draw);
+
+                // Handing one action's combo to another frees it before it is registered again.
+                Ui.Find<TextBox>(panel, "ShortcutDraw").Text = "Ctrl+Alt+K";
+                Ui.Find<TextBox>(panel, "ShortcutClear").Text = "Alt+Shift+F5";
+                Ui.Find<Button>(panel, "SaveShortcuts").PerformClick();
+
+                Assert.Equal("", Ui.Find<Label>(panel, "PanelStatus").Text);
             });
         }
     }
