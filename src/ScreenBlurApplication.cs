@@ -160,10 +160,7 @@ namespace ScreenBlur
             exited = true;
             stackTimer.Dispose();
             Application.RemoveMessageFilter(this);
-            for (int id = 1; id <= hotkeyActions.Length; id++)
-            {
-                NativeMethods.UnregisterHotKey(panel.Handle, id);
-            }
+            UnregisterHotkeys();
             foreach (BlurOverlayForm overlay in overlays) overlay.Dispose();
             overlays.Clear();
             // The renderers are gone, so this thread's composition queue can shut down. The
@@ -222,10 +219,7 @@ namespace ScreenBlur
                 settings.Hotkeys.Visibility, settings.Hotkeys.Panel };
             List<string> refused = new List<string>();
             // All are released first, so a combo that moves to another action is free again.
-            for (int index = 0; index < combos.Length; index++)
-            {
-                NativeMethods.UnregisterHotKey(panel.Handle, index + 1);
-            }
+            UnregisterHotkeys();
             for (int index = 0; index < combos.Length; index++)
             {
                 // The combos are validated, so every part before the key is Ctrl, Alt or Shift and
@@ -246,6 +240,14 @@ namespace ScreenBlur
             hotkeyError = refused.Count == 0 ? null : "Windows refused the shortcut " +
                 string.Join(", ", refused) + ". Another program may be using it.";
             panel.ShowState();
+        }
+
+        private void UnregisterHotkeys()
+        {
+            for (int id = 1; id <= hotkeyActions.Length; id++)
+            {
+                NativeMethods.UnregisterHotKey(panel.Handle, id);
+            }
         }
 
         private void RestoreStacking()
